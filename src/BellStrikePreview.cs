@@ -125,7 +125,7 @@ internal sealed class BellStrikePreview : MonoBehaviour
 			motion.SetTime(Mathf.Min(time, swing.length));
 			graph.Evaluate(0f);
 		}
-		if (extendRope && rope) rope.ApplyExtension();
+		if (extendRope && rope) rope.ApplyExtension(true);
 	}
 
 	private void OnDisable()
