@@ -27,7 +27,9 @@ if (!ZNetScene.instance.GetPrefab("M_Church_Bell_2m") || !ZNetScene.instance.Get
 
 // Every sound is printed as it starts, with its time since the last mark (a press or a walk).
 var mark = 0d;
-EngineLoop.SoundStarted += (source, clip, at) => Console.WriteLine($"    +{at - mark:F2} s: {source.name} sounds {Path.GetFileName(clip.name)}");
+// A strike that starts late joins its clip part-way, so the clip's own start stays on the beat.
+EngineLoop.SoundStarted += (source, clip, at) => Console.WriteLine($"    +{at - mark:F2} s: {source.name} sounds {Path.GetFileName(clip.name)}"
+    + (source.time > 0f ? $", {source.time:F2} s into the clip, which began at +{at - source.time - mark:F2} s" : ""));
 var floor = new GameObject("Floor");
 floor.transform.position = new Vector3(0f, -0.5f, 0f);
 floor.AddComponent<BoxCollider>().size = new Vector3(80f, 1f, 80f);
