@@ -33,6 +33,7 @@ namespace UnityEngine
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
 
+        /// <summary>Destroys a game object; nothing here destroys a lone component.</summary>
         public static void Destroy(Object value)
         {
             if (value is GameObject gameObject && gameObject) EngineLoop.Destroy(gameObject);
