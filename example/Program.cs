@@ -82,10 +82,8 @@ Console.WriteLine($"Entry tracker: first seen at 51 m {tracker.Observe(1, 51f * 
 string Name(GameObject bell) => bell.GetComponent<Piece>().m_name;
 string Hover(GameObject target) => target.GetComponent<Hoverable>().GetHoverText().Replace("\n", " / ");
 BoxCollider Rope(GameObject bell) => bell.GetComponentsInChildren<Transform>(true).First(child => child.name == "Rope").GetComponent<BoxCollider>();
-float Top(GameObject bell) => Corners(Rope(bell)).Max();
-float Bottom(GameObject bell) => Corners(Rope(bell)).Min();
-float[] Corners(BoxCollider box) => Enumerable.Range(0, 8).Select(corner => box.transform.TransformPoint(box.center + Vector3.Scale(box.size * 0.5f,
-    new Vector3((corner & 1) * 2 - 1, (corner & 2) - 1, (corner & 4) / 2 - 1))).y).ToArray();
+float Top(GameObject bell) => Rope(bell).bounds.max.y;
+float Bottom(GameObject bell) => Rope(bell).bounds.min.y;
 Color Glow()
 {
     var block = new MaterialPropertyBlock();

@@ -648,6 +648,18 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
+        /// <summary>The world-space box around the collider.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var box = new Bounds(transform.TransformPoint(center), Vector3.zero);
+                for (var corner = 0; corner < 8; corner++)
+                    box.Encapsulate(transform.TransformPoint(center + Vector3.Scale(size * 0.5f, new Vector3((corner & 1) * 2 - 1, (corner & 2) - 1, (corner & 4) / 2 - 1))));
+                return box;
+            }
+        }
+
         internal override bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out float distance)
         {
             // The ray is taken into the box's own space, where it stays a straight line with the
@@ -1010,13 +1022,11 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { Manual }
 
     internal sealed class Graph
     {
         internal readonly List<(Animator Target, Animations.AnimationClipPlayable Source)> outputs = new List<(Animator, Animations.AnimationClipPlayable)>();
-        internal DirectorUpdateMode mode;
-        internal bool playing;
         internal bool destroyed;
     }
 
@@ -1028,9 +1038,10 @@ namespace UnityEngine.Playables
 
         public bool IsValid() => graph != null && !graph.destroyed;
 
-        public void SetTimeUpdateMode(DirectorUpdateMode value) => graph.mode = value;
+        // The graph moves only when it is evaluated, as in the manual mode that the mod sets.
+        public void SetTimeUpdateMode(DirectorUpdateMode value) { }
 
-        public void Play() => graph.playing = true;
+        public void Play() { }
 
         /// <summary>Advances the graph by deltaTime and poses each output's animator.</summary>
         public void Evaluate(float deltaTime = 0f)

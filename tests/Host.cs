@@ -61,12 +61,7 @@ internal static class Host
     internal static Transform Child(GameObject piece, string name) => piece.GetComponentsInChildren<Transform>(true).First(child => child.name == name);
 
     /// <summary>The lowest point of a bell's rope collider.</summary>
-    internal static float RopeBottom(GameObject bell)
-    {
-        var box = Child(bell, "Rope").GetComponent<BoxCollider>();
-        return Enumerable.Range(0, 8).Min(corner => box.transform.TransformPoint(box.center + Vector3.Scale(box.size * 0.5f,
-            new Vector3((corner & 1) * 2 - 1, (corner & 2) - 1, (corner & 4) / 2 - 1))).y);
-    }
+    internal static float RopeBottom(GameObject bell) => Child(bell, "Rope").GetComponent<BoxCollider>().bounds.min.y;
 
     internal static Color Glow(GameObject controller)
     {
