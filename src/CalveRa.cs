@@ -556,7 +556,7 @@ namespace CalveRa
             if (length < 0.001f) return;
             int count;
             // A full buffer may have dropped hits, so it is doubled and the cast repeated.
-            while ((count = Physics.RaycastNonAlloc(top, Vector3.down, hits, MaximumDrop, -5, QueryTriggerInteraction.Ignore)) == hits.Length)
+            while ((count = Physics.RaycastNonAlloc(top, Vector3.down, hits, MaximumDrop, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) == hits.Length)
                 Array.Resize(ref hits, hits.Length * 2);
             var distance = float.PositiveInfinity;
             for (var index = 0; index < count; index++)

@@ -690,6 +690,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // Every layer but layer 2, Ignore Raycast.
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var unit = direction / direction.magnitude;
