@@ -22,8 +22,8 @@ namespace CalveRa
         private const string SmallChurchBellPrefabName = "M_Church_Bell_2m";
         private const string SmallChurchBellClipAssetName =
             "Assets/CalveRa/Models/Ding Dong bell/Churchbell4_Three_Strikes_Extended_Decay.ogg";
-        private const string SwingBellPrefabName = "M_Church_Bell_4m";
-        private const string SwingBellClipAssetName =
+        private const string MediumChurchBellPrefabName = "M_Church_Bell_4m";
+        private const string MediumChurchBellClipAssetName =
             "Hells_Bell_4m_Three_Strikes.ogg";
         private const string LargeChurchBellPrefabName = "M_Church_Bell_6m";
         private const string LargeChurchBellClipAssetName =
@@ -40,7 +40,7 @@ namespace CalveRa
         private const int DoorBellAudioStartFrame = 1;
         private AssetBundle bundle;
         private ConfigEntry<bool> smallChurchBellEnabledInHammer;
-        private ConfigEntry<bool> swingBellEnabledInHammer;
+        private ConfigEntry<bool> mediumChurchBellEnabledInHammer;
         private ConfigEntry<bool> largeChurchBellEnabledInHammer;
         private ConfigEntry<bool> greatBellEnabledInHammer;
         private ConfigEntry<bool> doorBellEnabledInHammer;
@@ -68,9 +68,9 @@ namespace CalveRa
                 SmallChurchBellPrefabName,
                 true,
                 "Show the 2 m Church Bell in the hammer menu. Restart Valheim to apply. Existing bells stay registered. Local setting.");
-            swingBellEnabledInHammer = Config.Bind(
+            mediumChurchBellEnabledInHammer = Config.Bind(
                 "Pieces",
-                SwingBellPrefabName,
+                MediumChurchBellPrefabName,
                 true,
                 "Show the church bell in the hammer menu. Restart Valheim to apply. Existing bells stay registered. Local setting.");
             largeChurchBellEnabledInHammer = Config.Bind(
@@ -152,10 +152,10 @@ namespace CalveRa
                 1,
                 LargeChurchBellClipAssetName, true,
                 ("Bronze", 15), ("Tin", 10));
-            RegisterBell(SwingBellPrefabName, "4 m Church Bell",
-                ChurchBellSoundPrefabName, swingBellEnabledInHammer.Value,
+            RegisterBell(MediumChurchBellPrefabName, "4 m Church Bell",
+                ChurchBellSoundPrefabName, mediumChurchBellEnabledInHammer.Value,
                 1,
-                SwingBellClipAssetName, true, ("Iron", 10), ("Copper", 5));
+                MediumChurchBellClipAssetName, true, ("Iron", 10), ("Copper", 5));
             RegisterBell(SmallChurchBellPrefabName, "2 m Church Bell",
                 ChurchBellSoundPrefabName, smallChurchBellEnabledInHammer.Value,
                 1,
@@ -312,7 +312,7 @@ namespace CalveRa
                     // other rope bell, which here is only the 6 m bell.
                     int strikes = prefabName == SmallChurchBellPrefabName
                         ? 2
-                        : prefabName == SwingBellPrefabName
+                        : prefabName == MediumChurchBellPrefabName
                             ? 4
                             : 6;
                     ControllerBell link = prefab.AddComponent<ControllerBell>();
