@@ -308,15 +308,15 @@ namespace CalveRa
                     child => child.name == "Rope");
                 if (rope)
                 {
-                    // Strike counts are 2 for the 2 m bell, 4 for the 4 m bell and 6 for every
-                    // other rope bell, which here is only the 6 m bell.
-                    int strikes = prefabName == SmallChurchBellPrefabName
+                    // Sizes are 2 for the 2 m bell, 4 for the 4 m bell and 6 for every other
+                    // rope bell, which here is only the 6 m bell. Rounds ring smaller bells first.
+                    int size = prefabName == SmallChurchBellPrefabName
                         ? 2
                         : prefabName == MediumChurchBellPrefabName
                             ? 4
                             : 6;
                     ControllerBell link = prefab.AddComponent<ControllerBell>();
-                    link.Configure(rope.gameObject, preview, strikes);
+                    link.Configure(rope.gameObject, preview, size);
                 }
             }
 
