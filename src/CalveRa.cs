@@ -46,7 +46,7 @@ namespace CalveRa
             if (rope.activeSelf == Linked) rope.SetActive(!Linked);
         }
 
-        internal bool Scheduled(BellController conductor, long start, double elapsed)
+        internal bool TryStrikeInRound(BellController conductor, long start, double elapsed)
         {
             // Each bell strikes once per round. Repeat calls for the same conductor and round
             // report success without striking.
@@ -292,7 +292,7 @@ namespace CalveRa
                 var elapsed = now - round / 1000d - index * StaggerSeconds;
                 // A strike that fails is retried on later refreshes while still inside the bell's
                 // duration.
-                if (elapsed >= 0d && elapsed < ordered[index].Duration) ordered[index].Scheduled(this, round, elapsed);
+                if (elapsed >= 0d && elapsed < ordered[index].Duration) ordered[index].TryStrikeInRound(this, round, elapsed);
             }
         }
 
