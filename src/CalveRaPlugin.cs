@@ -296,11 +296,11 @@ namespace CalveRa
 
             if (useRope) ConfigureChurchBellRope(prefab);
 
-            // Strike/pull one bell directly for visual and sound validation.
+            // The bell rings through BellStrikePreview, by hand or from a controller.
             BellStrikePreview preview = prefab.AddComponent<BellStrikePreview>();
             preview.Configure(bellClip, strikeSound, audioStartFrame);
 
-            // Register the rope only.
+            // Only rope bells can be rung by a controller.
             if (useRope)
             {
                 Transform rope = Array.Find(
