@@ -35,11 +35,11 @@ floor.transform.position = new Vector3(0f, -0.5f, 0f);
 floor.AddComponent<BoxCollider>().size = new Vector3(80f, 1f, 80f);
 var player = Game.instance.SpawnPlayer(new Vector3(2f, 0f, 3f));
 var small = player.PlacePiece("M_Church_Bell_2m", new Vector3(0f, 4f, 0f), Quaternion.identity);
-var swing = player.PlacePiece("M_Church_Bell_4m", new Vector3(4f, 6f, 0f), Quaternion.identity);
+var medium = player.PlacePiece("M_Church_Bell_4m", new Vector3(4f, 6f, 0f), Quaternion.identity);
 var great = player.PlacePiece("M_Great_Bell", new Vector3(-6f, 8f, 0f), Quaternion.identity);
 EngineLoop.Run(1f);
 Console.WriteLine("A floor at 0 m, the 2 m bell hung at 4 m, the 4 m bell at 6 m, the great bell at 8 m.");
-foreach (var bell in new[] { small, swing }) Console.WriteLine($"{Name(bell)}: the rope is {Top(bell) - Bottom(bell):F2} m long, its lower end {Bottom(bell):F2} m above the floor");
+foreach (var bell in new[] { small, medium }) Console.WriteLine($"{Name(bell)}: the rope is {Top(bell) - Bottom(bell):F2} m long, its lower end {Bottom(bell):F2} m above the floor");
 
 Console.WriteLine($"The player looks at the 2 m bell: \"{Hover(small)}\"");
 Console.WriteLine($"E: {Press(small)}");
@@ -55,7 +55,7 @@ Console.WriteLine($"Swing ended at {great.GetComponent<Animator>().poseTime:F2} 
 
 var controller = player.PlacePiece("M_Controler", new Vector3(2f, 1.5f, -1f), Quaternion.identity);
 EngineLoop.Run(0.5f);
-Console.WriteLine($"Controller placed: ropes shown {Rope(small).gameObject.activeSelf} and {Rope(swing).gameObject.activeSelf}; the 2 m bell says \"{Hover(small)}\"");
+Console.WriteLine($"Controller placed: ropes shown {Rope(small).gameObject.activeSelf} and {Rope(medium).gameObject.activeSelf}; the 2 m bell says \"{Hover(small)}\"");
 Console.WriteLine($"E on the 2 m bell: {Press(small)}");
 Console.WriteLine($"The player looks at the controller: \"{Hover(controller)}\"");
 Console.WriteLine($"E on the controller: {Press(controller)}");
@@ -74,7 +74,7 @@ mark = AudioSettings.dspTime;
 EngineLoop.Run(8f);
 ZNetScene.instance.Destroy(controller);
 EngineLoop.Run(0.2f);
-Console.WriteLine($"Controller removed: ropes shown {Rope(small).gameObject.activeSelf} and {Rope(swing).gameObject.activeSelf}; the 2 m bell says \"{Hover(small)}\"");
+Console.WriteLine($"Controller removed: ropes shown {Rope(small).gameObject.activeSelf} and {Rope(medium).gameObject.activeSelf}; the 2 m bell says \"{Hover(small)}\"");
 
 var tracker = new PlayerEntryTracker();
 Console.WriteLine($"Entry tracker: first seen at 51 m {tracker.Observe(1, 51f * 51f)}, then at 49 m {tracker.Observe(1, 49f * 49f)}");
